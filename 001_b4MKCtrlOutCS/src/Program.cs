@@ -324,16 +324,16 @@ namespace b4_MK_Ctrl_Out_CS
             {
                 if (dbserver != string.Empty && instanz == string.Empty)
                 {
-                    // DBMSSOCN selects TCP/IP, which is needed when an explicit port is used.
-                    connectstr = "Data Source=" + dbserver + "," + port +
-                                 ";Network Library=DBMSSOCN;Initial Catalog=" + database +
+                    // The tcp: prefix selects TCP/IP, which is needed when an explicit port is used.
+                    connectstr = "Data Source=tcp:" + dbserver + "," + port +
+                                 ";Initial Catalog=" + database +
                                  ";User ID=" + user +
                                  ";Password=" + password;
                 }
                 else
                 {
-                    connectstr = "Data Source=" + dbserver + "\\" + instanz + "," + port +
-                                 ";Network Library=DBMSSOCN;Initial Catalog=" + database +
+                    connectstr = "Data Source=tcp:" + dbserver + "\\" + instanz + "," + port +
+                                 ";Initial Catalog=" + database +
                                  ";User ID=" + user +
                                  ";Password=" + password;
                 }

@@ -257,7 +257,7 @@ namespace b4_MK_Msg_Out_CSB4
             String connectdb = string.Empty;
 
             // Port "0" leaves the port out of Data Source. Any other value appends ",port" and
-            // forces TCP/IP through DBMSSOCN.
+            // selects TCP/IP through the tcp: prefix.
             if (portcs == "0")
             {
                 // The instance is appended whenever one is given, and also when the server is
@@ -275,11 +275,11 @@ namespace b4_MK_Msg_Out_CSB4
             {
                 if ((dbservercs != String.Empty) & (instanzcs == String.Empty))
                 {
-                    connectdb = "Data Source=" + dbservercs + "," + portcs + ";Network Library=DBMSSOCN;Initial Catalog=" + databasecs + ";User ID=" + usercs + ";Password=" + passwordcs;
+                    connectdb = "Data Source=tcp:" + dbservercs + "," + portcs + ";Initial Catalog=" + databasecs + ";User ID=" + usercs + ";Password=" + passwordcs;
                 }
                 else
                 {
-                    connectdb = "Data Source=" + dbservercs + "\\" + instanzcs + "," + portcs + ";Network Library=DBMSSOCN;Initial Catalog=" + databasecs + ";User ID=" + usercs + ";Password=" + passwordcs;
+                    connectdb = "Data Source=tcp:" + dbservercs + "\\" + instanzcs + "," + portcs + ";Initial Catalog=" + databasecs + ";User ID=" + usercs + ";Password=" + passwordcs;
                 }
             }
 
@@ -504,11 +504,11 @@ namespace b4_MK_Msg_Out_CSB4
             {
                 if ((dbserverb4 != String.Empty) & (instanzb4 == String.Empty))
                 {
-                    connectdb = "Data Source=" + dbserverb4 + "," + portb4 + ";Network Library=DBMSSOCN;Initial Catalog=" + databaseb4 + ";User ID=" + userb4 + ";Password=" + passwordb4;
+                    connectdb = "Data Source=tcp:" + dbserverb4 + "," + portb4 + ";Initial Catalog=" + databaseb4 + ";User ID=" + userb4 + ";Password=" + passwordb4;
                 }
                 else
                 {
-                    connectdb = "Data Source=" + dbserverb4 + "\\" + instanzb4 + "," + portb4 + ";Network Library=DBMSSOCN;Initial Catalog=" + databaseb4 + ";User ID=" + userb4 + ";Password=" + passwordb4;
+                    connectdb = "Data Source=tcp:" + dbserverb4 + "\\" + instanzb4 + "," + portb4 + ";Initial Catalog=" + databaseb4 + ";User ID=" + userb4 + ";Password=" + passwordb4;
                 }
             }
 
