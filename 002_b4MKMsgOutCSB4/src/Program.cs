@@ -216,9 +216,7 @@ namespace b4_MK_Msg_Out_CSB4
             // years overflows Int32 here.
             int result1 = Convert.ToInt32(TimeSpan.FromTicks(timespan1).TotalSeconds);
             if (result1 > (Convert.ToInt32(maxtime) * 60)) { result1 = Convert.ToInt32(maxtime) * 60; }
-            // The "#.##" custom format writes nothing for zero, so a run in the same second as the
-            // last check puts an empty string into the query.
-            zeit1 = result1.ToString("#.##");
+            zeit1 = result1.ToString();
 
             // The CS query text must contain the token [LetzterCheck]. It is replaced by the
             // number of seconds to look back, not by a date.
@@ -348,13 +346,12 @@ namespace b4_MK_Msg_Out_CSB4
 
                 DataTable tableCS;
 
+                // Cleared once, so resultCS.xml holds every result set of the batch.
+                dsCS.Clear();
+                dsCS.Reset();
+
                 do
                 {
-                    // Clear and Reset drop every table before each result set, so resultCS.xml
-                    // only ever holds the last result set of the batch.
-                    dsCS.Clear();
-                    dsCS.Reset();
-
                     tableCS = new DataTable();
 
                     // GetSchemaTable returns null for a result set without columns, such as an
