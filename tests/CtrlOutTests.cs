@@ -18,12 +18,12 @@ namespace Tests
         [Fact]
         public void BothPrograms_WithoutConfigOrTimeFile_PrintUndeterminedAndExitZero()
         {
-            foreach (var (run, tool) in new[] { (ExeRun.Ctrl(), "b4_MK_Ctrl_Out_CS"), (ExeRun.Msg(), "b4_MK_Msg_Out_CSB4"),
-                                                (ExeRun.Ctrl(), "b4_MK_Ctrl_Out_CS"), (ExeRun.Msg(), "b4_MK_Msg_Out_CSB4") })
-            {
-                File.Delete(Path.Combine(run.Dir, tool == "b4_MK_Ctrl_Out_CS" ? "config.dat" : "time.dat"));
-                Assert.Equal(new[] { "UNDETERMINED:Config muss ueber das Programm \"" + tool + "_Configuration.exe\" erstellt werden" }, run.Run());
-            }
+            foreach (string missing in new[] { "config.dat", "time.dat" })
+                foreach (var (run, tool) in new[] { (ExeRun.Ctrl(), "b4_MK_Ctrl_Out_CS"), (ExeRun.Msg(), "b4_MK_Msg_Out_CSB4") })
+                {
+                    File.Delete(Path.Combine(run.Dir, missing));
+                    Assert.Equal(new[] { "UNDETERMINED:Config muss ueber das Programm \"" + tool + "_Configuration.exe\" erstellt werden" }, run.Run());
+                }
         }
 
         [Fact]
