@@ -43,10 +43,16 @@ namespace Tests
             return name;
         }
 
+        private static SqliteConnection Open(string database)
+        {
+            var db = new SqliteConnection("Data Source=" + Path.Combine(DataFolder, database + ".db"));
+            db.Open();
+            return db;
+        }
+
         public static void Execute(string database, string sql, params object[] values)
         {
-            using var db = new SqliteConnection("Data Source=" + Path.Combine(DataFolder, database + ".db"));
-            db.Open();
+            using SqliteConnection db = Open(database);
             using var cmd = db.CreateCommand();
             cmd.CommandText = sql;
             for (int i = 0; i < values.Length; i++)
@@ -56,8 +62,7 @@ namespace Tests
 
         public static string[] Rows(string database, string sql)
         {
-            using var db = new SqliteConnection("Data Source=" + Path.Combine(DataFolder, database + ".db"));
-            db.Open();
+            using SqliteConnection db = Open(database);
             using var cmd = db.CreateCommand();
             cmd.CommandText = sql;
             using var reader = cmd.ExecuteReader();
@@ -82,8 +87,8 @@ namespace Tests
             this.exe = exe;
             string configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
             string output = Path.Combine(StandIn.Root, project, "bin", configuration, "net48");
-            // The exe from the output folder, the sample files from the project, whatever a run by
-            // hand left in the output folder.
+            // The exe from the output folder, the sample files from the project: nothing that a run
+            // by hand left in the output folder counts.
             File.Copy(Path.Combine(output, exe), Path.Combine(Dir, exe));
             foreach (string file in new[] { "config.dat", "time.dat" })
                 File.Copy(Path.Combine(StandIn.Root, project, file), Path.Combine(Dir, file));

@@ -169,13 +169,12 @@ namespace SqlServerStandIn
         {
             // The nine (offset, character count) pairs from byte 36: UserName is the second,
             // Password the third, Database the ninth.
-            string loginUser = LoginField(body, 1);
-            string database = LoginField(body, 8);
-            int offset = BitConverter.ToUInt16(body, 36 + 2 * 4);
-            var pw = new byte[BitConverter.ToUInt16(body, 38 + 2 * 4) * 2];
+            string loginUser = Encoding.Unicode.GetString(LoginField(body, 1));
+            string database = Encoding.Unicode.GetString(LoginField(body, 8));
+            byte[] pw = LoginField(body, 2);
             for (int i = 0; i < pw.Length; i++)
             {
-                int b = body[offset + i] ^ 0xA5;
+                int b = pw[i] ^ 0xA5;
                 pw[i] = (byte)((b << 4 | b >> 4) & 0xFF);
             }
             string file = Path.Combine(dataFolder, database + ".db");
@@ -208,11 +207,11 @@ namespace SqlServerStandIn
             return db;
         }
 
-        private static string LoginField(byte[] body, int index)
+        private static byte[] LoginField(byte[] body, int index)
         {
             int offset = BitConverter.ToUInt16(body, 36 + index * 4);
             int chars = BitConverter.ToUInt16(body, 38 + index * 4);
-            return Encoding.Unicode.GetString(body, offset, chars * 2);
+            return body[offset..(offset + chars * 2)];
         }
 
         private static void RunBatch(SqliteConnection db, byte[] body, BinaryWriter w)
