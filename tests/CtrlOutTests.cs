@@ -83,14 +83,22 @@ namespace Tests
         [Fact]
         public void Failures_PrintUndetermined_AndStillWriteTheFiles()
         {
-            string cs = Database("CS");
+            string cs = ControlsDatabase(("REF-F", Ago(5)));
             ExeRun login = ExeRun.Ctrl().Config("Database", cs, "User", "nobody").Lastcheck(30);
             Assert.Equal("UNDETERMINED:Login failed for user 'nobody'.", login.Run()[0]);
-            Assert.InRange(login.WrittenLastcheck(), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+            // time.dat is written, but keeps the Lastcheck, so the next run looks at the window again.
+            Assert.InRange(login.WrittenLastcheck(), DateTime.Now.AddMinutes(-31), DateTime.Now.AddMinutes(-29));
             Assert.True(File.Exists(Path.Combine(login.Dir, "result.xml")));
 
             ExeRun query = ExeRun.Ctrl().Config("Database", cs, "Selectstr", "SELECT * FROM Missing");
             Assert.Equal("UNDETERMINED:SQLite Error 1: 'no such table: Missing'.", query.Run()[0]);
+
+            // An error after the first result set gives no status from the rows read before it.
+            ExeRun midRead = ExeRun.Ctrl().Config("Database", cs, "Selectstr", "SELECT * FROM Controls; SELECT * FROM Missing").Lastcheck(30);
+            string[] lines = midRead.Run();
+            Assert.Equal("UNDETERMINED:SQLite Error 1: 'no such table: Missing'.", lines[0]);
+            Assert.DoesNotContain(lines, line => line.StartsWith("DOWN:"));
+            Assert.InRange(midRead.WrittenLastcheck(), DateTime.Now.AddMinutes(-31), DateTime.Now.AddMinutes(-29));
         }
     }
 }

@@ -137,6 +137,7 @@ namespace b4_MK_Ctrl_Out_CS
         public static DataTable schemaTable = new DataTable();
         public static DataSet dataSet = new DataSet();
         public static SqlConnection mssqlconn;
+        public static bool checkok;
 
         static void Main(string[] args)
         {
@@ -273,8 +274,11 @@ namespace b4_MK_Ctrl_Out_CS
             {
                 if (MakeConnection() == true)
                 {
-                    FillDataSet();
-                    PrintStatus(counter, result);
+                    if (FillDataSet() == true)
+                    {
+                        PrintStatus(counter, result);
+                        checkok = true;
+                    }
                 }
                 else
                     Console.WriteLine("UNDETERMINED:Datenbank konnte nicht geöffnet werden!");
@@ -288,8 +292,8 @@ namespace b4_MK_Ctrl_Out_CS
                 CloseConnection();
             }
             // This runs after the finally block, so result.xml and time.dat are written even when
-            // the connection or the query failed. The next run then measures its window from this
-            // moment.
+            // the connection or the query failed. Only a completed check moves Lastcheck on, so a
+            // failed one is looked at again by the next run.
             WriteDatasetToXml(basedir + "result.xml");
             UpdateConfigFile();
         }
@@ -356,8 +360,8 @@ namespace b4_MK_Ctrl_Out_CS
                 // The reader stays open in the static field dr. FillDataSet reads from it, so it
                 // must run before CloseConnection.
                 dr = cmd.ExecuteReader();
-                // This holds the schema of the first result set only. FillDataSet uses it to build
-                // the columns of every table it creates.
+                // This holds the schema of the first result set. FillDataSet reads it again for
+                // each further result set.
                 schemaTable = dr.GetSchemaTable();
                 if (DebugActiv == 1)
                 {
@@ -404,9 +408,10 @@ namespace b4_MK_Ctrl_Out_CS
 
         /// <summary>
         /// This copies every result set of the open reader into its own DataTable in dataSet. It
-        /// also counts all rows across all sets and builds a summary string.
+        /// also counts all rows across all sets and builds a summary string. It gives false when
+        /// reading failed.
         /// </summary>
-        public static void FillDataSet()
+        public static bool FillDataSet()
         {
             try
             {
@@ -418,6 +423,7 @@ namespace b4_MK_Ctrl_Out_CS
                 do
                 {
                     DataTable drow = new DataTable();
+                    schemaTable = dr.GetSchemaTable();
 
                     if (schemaTable != null)
                     {
@@ -446,7 +452,7 @@ namespace b4_MK_Ctrl_Out_CS
                             // choose UP or DOWN.
                             counter = counter + 1;
 
-                            if (dataRow[drDatenaustauschreferenz] != null)
+                            if (dataRow[drDatenaustauschreferenz] != DBNull.Value)
                             {
                                 c = string.Empty;
 
@@ -492,10 +498,12 @@ namespace b4_MK_Ctrl_Out_CS
                     }
                 } while (dr.NextResult());
 
+                return true;
             }
             catch (SqlException e_sql)
             {
                 Console.WriteLine("UNDETERMINED:" + e_sql.Message);
+                return false;
             }
         }
 
@@ -548,8 +556,10 @@ namespace b4_MK_Ctrl_Out_CS
             // Config-File beschreiben
             DateTime dt = DateTime.Now;
             // The new check time is taken after the query has run. Rows written between the window
-            // start and this moment may fall into the next window too.
-            lastcheck = dt.ToString();
+            // start and this moment may fall into the next window too. A failed check keeps the
+            // Lastcheck read from time.dat.
+            if (checkok == true)
+                lastcheck = dt.ToString();
             SecurePassword pw = new SecurePassword();
             string pw_en = pw.Crypt(password, "CONFIG_KEY_PLACEHOLDER");
             password = pw_en;
