@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.IO;
 using Xunit;
@@ -56,9 +57,17 @@ namespace Tests
             ExeRun login = ExeRun.Msg().Config("DatabaseCS", cs, "UserCS", "nobody").Lastcheck(30);
             Assert.Equal("UNDETERMINED:Login failed for user 'nobody'.", login.Run()[0]);
 
-            string b4 = Database("");
-            ExeRun insert = ExeRun.Msg().Config("DatabaseCS", cs, "DatabaseB4", b4).Lastcheck(30);
-            Assert.Equal("UNDETERMINED:SQLite Error 1: 'no such table: Eingang'.", insert.Run()[0]);
+            // A failed insert, or no B4 connection, copies nothing more, reports no count and keeps the
+            // Lastcheck, so the next run copies the rows again.
+            ExeRun insert = ExeRun.Msg().Config("DatabaseCS", cs, "DatabaseB4", Database("")).Lastcheck(30);
+            string[] lines = insert.Run();
+            Assert.Equal("UNDETERMINED:SQLite Error 1: 'no such table: Eingang'.", lines[0]);
+            Assert.DoesNotContain(lines, line => line.StartsWith("DOWN:"));
+            Assert.InRange(insert.WrittenLastcheck(), DateTime.Now.AddMinutes(-31), DateTime.Now.AddMinutes(-29));
+
+            ExeRun b4Login = ExeRun.Msg().Config("DatabaseCS", cs, "DatabaseB4", Database("B4"), "UserB4", "nobody").Lastcheck(30);
+            Assert.Equal("UNDETERMINED:Login failed for user 'nobody'.", b4Login.Run()[0]);
+            Assert.InRange(b4Login.WrittenLastcheck(), DateTime.Now.AddMinutes(-31), DateTime.Now.AddMinutes(-29));
         }
 
         [Fact]

@@ -58,6 +58,7 @@ namespace b4_MK_Msg_Out_CSB4
         public static SqlDataReader drCS;
         public static SqlConnection mssqlconnCS;
         public static SqlConnection mssqlconnB4;
+        public static bool checkok;
 
         static void Main(string[] args)
         {
@@ -226,8 +227,11 @@ namespace b4_MK_Msg_Out_CSB4
             {
                 if (MakeConnectionReadCS())
                 {
-                    FillDataSetCS();
-                    PrintStatusCS(countercs, resultcs);
+                    if (FillDataSetCS())
+                    {
+                        PrintStatusCS(countercs, resultcs);
+                        checkok = true;
+                    }
                 }
                 else
                 {
@@ -244,8 +248,8 @@ namespace b4_MK_Msg_Out_CSB4
                 CloseConnectionB4();
             }
 
-            // Both steps run even after a failed query. time.dat then still moves to now, so the
-            // next window starts from this run.
+            // Both steps run even after a failed query. time.dat then keeps the old Lastcheck, so
+            // the next run reads the rows that were not copied again.
             WriteDatasetToXmlCS(basedir + "resultCS.xml");
             UpdateConfigFile();
         }
@@ -335,7 +339,7 @@ namespace b4_MK_Msg_Out_CSB4
             }
         }
 
-        public static void FillDataSetCS()
+        public static bool FillDataSetCS()
         {
             
             try
@@ -353,6 +357,7 @@ namespace b4_MK_Msg_Out_CSB4
                 do
                 {
                     tableCS = new DataTable();
+                    schemaTableCS = drCS.GetSchemaTable();
 
                     // GetSchemaTable returns null for a result set without columns, such as an
                     // UPDATE inside the batch. Only its affected-row count is then kept.
@@ -360,8 +365,11 @@ namespace b4_MK_Msg_Out_CSB4
                     {
                         // The B4 connection is opened again for every result set that has columns.
                         // The B4 inserts run while the CS reader is still open, on a separate
-                        // connection.
-                        MakeConnectionInsertB4();
+                        // connection. Without B4 nothing is copied.
+                        if (!MakeConnectionInsertB4())
+                        {
+                            return false;
+                        }
 
                         for (int i = 0; i < schemaTableCS.Rows.Count; i++)
                         {
@@ -384,7 +392,7 @@ namespace b4_MK_Msg_Out_CSB4
 
                             countercs++;
 
-                            if (dataRow[drDatenaustauschreferenzcs] != null)
+                            if (dataRow[drDatenaustauschreferenzcs] != DBNull.Value)
                             {
                                 // Each row is appended as
                                 // Absender#Empfaenger#Datenaustauschreferenz#TransmitTime#Nachrichtentyp
@@ -428,11 +436,14 @@ namespace b4_MK_Msg_Out_CSB4
 
 
                 } while (drCS.NextResult());
+
+                return true;
             }
             catch (SqlException se)
             {
                 CloseConnectionCS();
                 Console.WriteLine("UNDETERMINED:" + se.Message);
+                return false;
             }
         }
 
@@ -447,8 +458,8 @@ namespace b4_MK_Msg_Out_CSB4
 
         public static void PrintStatusCS(int countercs, String resultcs)
         {
-            // Any copied row reports DOWN, so the monitoring system raises the message. No rows,
-            // or a failed read that leaves the counter at 0, reports UP.
+            // Any copied row reports DOWN, so the monitoring system raises the message. No rows
+            // reports UP.
             if (countercs == 1)
             {
                 Console.WriteLine("DOWN:" + countercs.ToString() + " neuer Eintrag von CS-DB in B4-DB geschrieben " + resultcs);
@@ -482,7 +493,7 @@ namespace b4_MK_Msg_Out_CSB4
             }
         }
 
-        public static void MakeConnectionInsertB4()
+        public static bool MakeConnectionInsertB4()
         {
             String connectdb = string.Empty;
 
@@ -509,6 +520,12 @@ namespace b4_MK_Msg_Out_CSB4
                 }
             }
 
+            // The connection of an earlier result set is closed first.
+            if (mssqlconnB4 != null)
+            {
+                mssqlconnB4.Close();
+            }
+
             // Unlike CS, this string is used as built, so IntegratedSecurity is not forced off.
             mssqlconnB4 = new SqlConnection(connectdb);
 
@@ -522,14 +539,14 @@ namespace b4_MK_Msg_Out_CSB4
                     DebugLog += "Connect B4-DB         : " + "Connection opened" + Environment.NewLine;
                 }
 
-
+                return true;
             }
             catch (SqlException se)
             {
-                // The failure is only printed. The caller goes on and the following insert raises
-                // on the closed connection.
+                // The failure is printed, and the caller copies nothing.
                 CloseConnectionB4();
                 Console.WriteLine("UNDETERMINED:" + se.Message);
+                return false;
             }
         }
 
@@ -557,8 +574,12 @@ namespace b4_MK_Msg_Out_CSB4
 
             DateTime jetzt = DateTime.Now;
             // This value is read back at the next start by Convert.ToDateTime, so it must stay in
-            // a format the current culture can parse.
-            lastcheck = jetzt.ToString();
+            // a format the current culture can parse. A failed run keeps the Lastcheck read from
+            // time.dat.
+            if (checkok)
+            {
+                lastcheck = jetzt.ToString();
+            }
 
             time.Lastcheck = lastcheck;
 
