@@ -170,13 +170,12 @@ namespace b4_MK_Ctrl_Out_CS
             drTransmitTime           = "TransmitTime";
 
             // Arguments auslesen
-            int i = args.Length;
-            switch (i)
+            switch (args.Length)
             {
                 case 1:
 
                     // Only exactly one argument is taken. Any other count leaves debug off.
-                    debug = args[0].ToString();
+                    debug = args[0];
                     break;
             }
 
@@ -201,9 +200,7 @@ namespace b4_MK_Ctrl_Out_CS
                 SecurePassword pw = new SecurePassword();
                 // The config holds the password encrypted by SecurePassword.Crypt with the same
                 // key string, so both must match.
-                string pw_de = pw.DeCrypt(config.Password, "CONFIG_KEY_PLACEHOLDER");
-
-                password     = pw_de;
+                password     = pw.DeCrypt(config.Password, "CONFIG_KEY_PLACEHOLDER");
                 selectstr    = config.Selectstr;
                 maxtime      = config.Maxtime;
 
@@ -248,8 +245,6 @@ namespace b4_MK_Ctrl_Out_CS
                             System.Environment.NewLine;
             }
 
-            string ltz;
-            ltz = string.Empty;
             // Convert.ToDateTime parses with the current culture, and UpdateConfigFile writes
             // Lastcheck with DateTime.ToString() in the same culture. The round trip only holds
             // while the culture stays the same; a value that cannot be parsed throws a
@@ -265,10 +260,9 @@ namespace b4_MK_Ctrl_Out_CS
             // 3600. A non-numeric Maxtime throws here.
             if (diff > Convert.ToInt32(maxtime) * 60)
                  diff = Convert.ToInt32(maxtime) * 60;
-            ltz = diff.ToString();
             // The query must contain the literal token "[LetzterCheck]". It is replaced by the
             // window in seconds, for example "3600". Without the token the query runs unchanged.
-            selectstrnew = selectstr.Replace("[LetzterCheck]", ltz);
+            selectstrnew = selectstr.Replace("[LetzterCheck]", diff.ToString());
 
             try
             {
@@ -554,15 +548,13 @@ namespace b4_MK_Ctrl_Out_CS
         {
 
             // Config-File beschreiben
-            DateTime dt = DateTime.Now;
             // The new check time is taken after the query has run. Rows written between the window
             // start and this moment may fall into the next window too. A failed check keeps the
             // Lastcheck read from time.dat.
             if (checkok == true)
-                lastcheck = dt.ToString();
+                lastcheck = DateTime.Now.ToString();
             SecurePassword pw = new SecurePassword();
-            string pw_en = pw.Crypt(password, "CONFIG_KEY_PLACEHOLDER");
-            password = pw_en;
+            password = pw.Crypt(password, "CONFIG_KEY_PLACEHOLDER");
 
             // Variable "obj" vom Typ TimeFile wird befüllt
             TimeFile obj = new TimeFile()
