@@ -412,11 +412,11 @@ namespace b4_MK_Ctrl_Out_CS
                 
                 result = string.Empty;
                 counter = 0;
-                string c = string.Empty;
+                string einzelresult = string.Empty;
 
                 do
                 {
-                    DataTable drow = new DataTable();
+                    DataTable dataTable = new DataTable();
                     schemaTable = dr.GetSchemaTable();
 
                     if (schemaTable != null)
@@ -429,15 +429,15 @@ namespace b4_MK_Ctrl_Out_CS
                             // Create a column name that is consistent with the data table
                             string colname = (string)dataRow["ColumnName"];
                             DataColumn col = new DataColumn(colname, (Type)dataRow["DataType"]);
-                            drow.Columns.Add(col);
+                            dataTable.Columns.Add(col);
                         }
 
-                        dataSet.Tables.Add(drow);
+                        dataSet.Tables.Add(dataTable);
 
                         // Fill the data table we just created
                         while (dr.Read())
                         {
-                            DataRow dataRow = drow.NewRow();
+                            DataRow dataRow = dataTable.NewRow();
                             for (int i = 0; i < dr.FieldCount; i++)
                             {
                                 dataRow[i] = dr.GetValue(i);
@@ -448,14 +448,14 @@ namespace b4_MK_Ctrl_Out_CS
 
                             if (dataRow[drDatenaustauschreferenz] != DBNull.Value)
                             {
-                                c = string.Empty;
+                                einzelresult = string.Empty;
 
                                 /// Einzelresult
                                 result += dataRow[drAbsender] + "#" + dataRow[drEmpfaenger] + "#" + dataRow[drDatenaustauschreferenz] + "#" + dataRow[drControlkey] + "#" + dataRow[drTransmitTime] + ";";
 
-                                c = dataRow[drAbsender] + "#" + dataRow[drEmpfaenger] + "#" + dataRow[drDatenaustauschreferenz] + "#" + dataRow[drControlkey] + "#" + dataRow[drTransmitTime] + ";";
+                                einzelresult = dataRow[drAbsender] + "#" + dataRow[drEmpfaenger] + "#" + dataRow[drDatenaustauschreferenz] + "#" + dataRow[drControlkey] + "#" + dataRow[drTransmitTime] + ";";
                             }
-                            drow.Rows.Add(dataRow);
+                            dataTable.Rows.Add(dataRow);
 
                             /// Einzelresult
                             if (DebugActiv == 1)
@@ -465,13 +465,13 @@ namespace b4_MK_Ctrl_Out_CS
                                 if (counter > 0 && counter < 10)
                                 {
                                     DebugLog = DebugLog +
-                                               "Result Einzeln " + counter + "      : " + c + System.Environment.NewLine +
+                                               "Result Einzeln " + counter + "      : " + einzelresult + System.Environment.NewLine +
                                                System.Environment.NewLine;
                                 }
                                 else
                                 {
                                     DebugLog = DebugLog +
-                                               "Result Einzeln " + counter + "     : " + c + System.Environment.NewLine +
+                                               "Result Einzeln " + counter + "     : " + einzelresult + System.Environment.NewLine +
                                                System.Environment.NewLine;
                                 }
 
@@ -483,12 +483,12 @@ namespace b4_MK_Ctrl_Out_CS
                     {
                         // A query not returning records was executed
                         var dataColumn = new DataColumn("RecordsAffected");
-                        drow.Columns.Add(dataColumn);
-                        dataSet.Tables.Add(drow);
-                        var dataRow = drow.NewRow();
+                        dataTable.Columns.Add(dataColumn);
+                        dataSet.Tables.Add(dataTable);
+                        var dataRow = dataTable.NewRow();
                         dataRow[0] = dr.RecordsAffected;
 
-                        drow.Rows.Add(dataRow);
+                        dataTable.Rows.Add(dataRow);
                     }
                 } while (dr.NextResult());
 
