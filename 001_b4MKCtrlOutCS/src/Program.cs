@@ -588,9 +588,6 @@ namespace b4_MK_Ctrl_Out_CS
     {
         public string Crypt(String str, String pw)
         {
-            // Passwort
-            string iv = pw;
-
             // Startinitialisierung Rijndael-Algorithmus
             RijndaelManaged RM_Alg = new RijndaelManaged();
 
@@ -598,14 +595,14 @@ namespace b4_MK_Ctrl_Out_CS
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
             // Hash-Wert ermitteln ("passwort")
-            byte[] bytIV = md5.ComputeHash(Encoding.UTF8.GetBytes(iv));
+            byte[] bytKey = md5.ComputeHash(Encoding.UTF8.GetBytes(pw));
             md5.Clear();
 
             // Byte-Array die Daten
             byte[] plainData = Encoding.UTF8.GetBytes(str);
 
             // Schlüssel an Rijndael-Algorithmus
-            RM_Alg.Key = bytIV;
+            RM_Alg.Key = bytKey;
 
             // IV erzeugen
             RM_Alg.GenerateIV();
@@ -614,11 +611,11 @@ namespace b4_MK_Ctrl_Out_CS
             ICryptoTransform encryptor = RM_Alg.CreateEncryptor();
 
             // IV-Wert
-            byte[] padding = RM_Alg.IV;
+            byte[] bytIV = RM_Alg.IV;
             MemoryStream msEncrypt = new MemoryStream();
 
             // IV in den Memorystream
-            msEncrypt.Write(padding, 0, padding.Length);
+            msEncrypt.Write(bytIV, 0, bytIV.Length);
 
             // Verschlüsselung 
             CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write);
@@ -642,9 +639,6 @@ namespace b4_MK_Ctrl_Out_CS
         }
         public string DeCrypt(String str, String pw)
         {
-            // Passwort
-            string iv = pw;
-
             // Startinitialisierung Rijndael-Algorithmus
             RijndaelManaged RM_Alg = new RijndaelManaged();
             int blockSize = 16;
@@ -653,7 +647,7 @@ namespace b4_MK_Ctrl_Out_CS
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
             // Hash-Wert ermitteln ("passwort")
-            byte[] bytIV = md5.ComputeHash(Encoding.UTF8.GetBytes(iv));
+            byte[] bytKey = md5.ComputeHash(Encoding.UTF8.GetBytes(pw));
             md5.Clear();
 
             // Byte-Array die verschlüsselten Daten
@@ -663,16 +657,16 @@ namespace b4_MK_Ctrl_Out_CS
             MemoryStream msDecrypt = new MemoryStream(chipherData);
 
             // Byte-Array
-            byte[] padding = new byte[16];
+            byte[] bytIV = new byte[blockSize];
 
-            // Padding aus Memory-Stream lesen
-            msDecrypt.Read(padding, 0, blockSize);
+            // IV aus Memory-Stream lesen
+            msDecrypt.Read(bytIV, 0, blockSize);
 
             // An Algorithmus übergeben
-            RM_Alg.IV = padding;
+            RM_Alg.IV = bytIV;
 
             // Schlüssel an Rijndael-Algorithmus
-            RM_Alg.Key = bytIV;
+            RM_Alg.Key = bytKey;
 
             // auf Entschlüsselung schalten
             ICryptoTransform decryptor = RM_Alg.CreateDecryptor();
