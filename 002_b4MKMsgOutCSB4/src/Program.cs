@@ -100,12 +100,9 @@ namespace b4_MK_Msg_Out_CSB4
             maxtime = "";
             lastcheck = "";
 
-            int lengthCommandLineArgs = args.Length;
-
-
             // Only a single argument is read. The debug log is switched on only when it is exactly
             // "Debug"; with two or more arguments it stays off.
-            switch (lengthCommandLineArgs)
+            switch (args.Length)
             {
                 case 1:
                     debug = args[0];
@@ -136,9 +133,7 @@ namespace b4_MK_Msg_Out_CSB4
                 SecurePassword spwd = new SecurePassword();
                 // The stored password is Base64 text made by SecurePassword.Crypt with this same
                 // pass phrase.
-                string PasswordCS = spwd.DeCrypt(conf.PasswordCS, "CONFIG_KEY_CS_PLACEHOLDER");
-
-                passwordcs = PasswordCS;
+                passwordcs = spwd.DeCrypt(conf.PasswordCS, "CONFIG_KEY_CS_PLACEHOLDER");
                 selectstrcs = conf.SelectstrCS;
 
                 //B4
@@ -148,10 +143,7 @@ namespace b4_MK_Msg_Out_CSB4
                 portb4 = conf.PortB4;
                 userb4 = conf.UserB4;
 
-                SecurePassword spwd2 = new SecurePassword();
-                string Passwordb4 = spwd2.DeCrypt(conf.PasswordB4, "CONFIG_KEY_B4_PLACEHOLDER");
-
-                passwordb4 = Passwordb4;
+                passwordb4 = spwd.DeCrypt(conf.PasswordB4, "CONFIG_KEY_B4_PLACEHOLDER");
                 selectstrb4 = conf.SelectstrB4;
                 selectstrinsertb4 = conf.SelectstrinsertB4;
 
@@ -206,22 +198,20 @@ namespace b4_MK_Msg_Out_CSB4
             }
 
             //Zeiten ermitteln
-            String zeit1 = String.Empty;
             // time.dat holds the last check as text written by DateTime.ToString() under the
             // current culture, and Convert.ToDateTime parses it under the current culture too, so
             // both runs must use the same culture settings or this parse fails.
-            DateTime lastcheck1 = Convert.ToDateTime(lastcheck);
-            long timespan1 = DateTime.Now.Ticks - lastcheck1.Ticks;      // die Differenz der Ticks
+            DateTime latestTimeStamp = Convert.ToDateTime(lastcheck);
+            long difference = DateTime.Now.Ticks - latestTimeStamp.Ticks;      // die Differenz der Ticks
             // The window in seconds since the last check, capped at Maxtime minutes. With a last
             // check 10 minutes ago and Maxtime 5, 600 seconds becomes 300. A gap over about 68
             // years overflows Int32 here.
-            int result1 = Convert.ToInt32(TimeSpan.FromTicks(timespan1).TotalSeconds);
-            if (result1 > (Convert.ToInt32(maxtime) * 60)) { result1 = Convert.ToInt32(maxtime) * 60; }
-            zeit1 = result1.ToString();
+            int diff = Convert.ToInt32(TimeSpan.FromTicks(difference).TotalSeconds);
+            if (diff > (Convert.ToInt32(maxtime) * 60)) { diff = Convert.ToInt32(maxtime) * 60; }
 
             // The CS query text must contain the token [LetzterCheck]. It is replaced by the
             // number of seconds to look back, not by a date.
-            selectstrnewcs = selectstrcs.Replace("[LetzterCheck]", zeit1);
+            selectstrnewcs = selectstrcs.Replace("[LetzterCheck]", diff.ToString());
 
             try
             {
@@ -572,13 +562,12 @@ namespace b4_MK_Msg_Out_CSB4
         {
             TimeFile time = new TimeFile();
 
-            DateTime jetzt = DateTime.Now;
             // This value is read back at the next start by Convert.ToDateTime, so it must stay in
             // a format the current culture can parse. A failed run keeps the Lastcheck read from
             // time.dat.
             if (checkok)
             {
-                lastcheck = jetzt.ToString();
+                lastcheck = DateTime.Now.ToString();
             }
 
             time.Lastcheck = lastcheck;
